@@ -1,0 +1,8 @@
+namespace UploaderCore
+{
+    public class UploadType
+    {
+        public string id { get; set; }
+        public string name { get; set; }
+    }
+}
