@@ -11,6 +11,7 @@ using System.IO;
 using System.ServiceProcess;
 using System.Timers;
 using PelviNix.UploaderCore;
+using UploaderCore;
 
 namespace MelteVel
 {

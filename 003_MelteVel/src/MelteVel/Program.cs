@@ -7,6 +7,7 @@ using System;
 using System.ServiceProcess;
 using Autofac;
 using PelviNix.UploaderCore;
+using UploaderCore;
 
 namespace MelteVel
 {

@@ -76,11 +76,14 @@ namespace PelviNix.UploaderCore
                 }
             }
 
-            var httpResponse = httpWebRequest.GetResponse() as HttpWebResponse;
-            if (httpResponse.StatusCode != HttpStatusCode.OK)
+            // Disposing the response frees its connection for the next upload.
+            using (var httpResponse = httpWebRequest.GetResponse() as HttpWebResponse)
             {
-                PelviNixEventLog.Error("There was a problem uploading the file " + filePath + ". The response status code was " + httpResponse.StatusCode + " (" + httpResponse.StatusDescription + ")");
-                return false;
+                if (httpResponse.StatusCode != HttpStatusCode.OK)
+                {
+                    PelviNixEventLog.Error("There was a problem uploading the file " + filePath + ". The response status code was " + httpResponse.StatusCode + " (" + httpResponse.StatusDescription + ")");
+                    return false;
+                }
             }
 
             PelviNixEventLog.Log("Successfully uploaded file " + filePath + ", deleting file.");
