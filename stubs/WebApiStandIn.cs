@@ -75,48 +75,47 @@ namespace WebApiStandIn
             if (request.HttpMethod == "PUT" && path.Length == 3 && path[0] == "uploads")
             {
                 string folder = Path.Combine(uploadFolder, Uri.UnescapeDataString(path[1]));
+                string filePath = Path.Combine(folder, Path.GetFileName(Uri.UnescapeDataString(path[2])));
                 Directory.CreateDirectory(folder);
-                using (FileStream file = File.Create(Path.Combine(folder, Path.GetFileName(Uri.UnescapeDataString(path[2])))))
+                using (FileStream file = File.Create(filePath))
                 {
                     request.InputStream.CopyTo(file);
                 }
-                Console.WriteLine("Stored " + Path.Combine(folder, Uri.UnescapeDataString(path[2])));
+                Console.WriteLine("Stored " + filePath);
                 Respond(response, 200, "OK", null);
                 return;
             }
 
-            switch (string.Join("/", path))
+            string route = string.Join("/", path);
+            string typeId = request.QueryString["file_type_id"];
+            string fileName = request.QueryString["file_name"];
+            if (route == "onboarding/uploader-app-version")
             {
-                case "onboarding/uploader-app-version":
-                    Respond(response, 200, "OK", data.Version);
-                    break;
-                case "webhooks/x-ray/me":
-                case "webhooks/file-types":
-                case "webhooks/x-ray/upload-url":
-                    if (account == null)
-                    {
-                        Respond(response, 401, "Unknown authorization key", new { errors = "Unknown authorization key" });
-                    }
-                    else if (path[1] == "file-types")
-                    {
-                        Respond(response, 200, "OK", account.Types);
-                    }
-                    else if (path[2] == "me")
-                    {
-                        Respond(response, 200, "OK", new { name = account.Name });
-                    }
-                    else if (account.Types.Any(t => t.id == request.QueryString["file_type_id"]) && !string.IsNullOrEmpty(request.QueryString["file_name"]))
-                    {
-                        Respond(response, 200, "OK", baseUrl + "uploads/" + Uri.EscapeDataString(request.QueryString["file_type_id"]) + "/" + Uri.EscapeDataString(request.QueryString["file_name"]));
-                    }
-                    else
-                    {
-                        Respond(response, 400, "Unknown file type or no file name", new { errors = "Unknown file type or no file name" });
-                    }
-                    break;
-                default:
-                    Respond(response, 404, "Not found", null);
-                    break;
+                Respond(response, 200, "OK", data.Version);
+            }
+            else if (route != "webhooks/x-ray/me" && route != "webhooks/file-types" && route != "webhooks/x-ray/upload-url")
+            {
+                Respond(response, 404, "Not found", null);
+            }
+            else if (account == null)
+            {
+                Respond(response, 401, "Unknown authorization key", new { errors = "Unknown authorization key" });
+            }
+            else if (route == "webhooks/x-ray/me")
+            {
+                Respond(response, 200, "OK", new { name = account.Name });
+            }
+            else if (route == "webhooks/file-types")
+            {
+                Respond(response, 200, "OK", account.Types);
+            }
+            else if (account.Types.Any(t => t.id == typeId) && !string.IsNullOrEmpty(fileName))
+            {
+                Respond(response, 200, "OK", baseUrl + "uploads/" + Uri.EscapeDataString(typeId) + "/" + Uri.EscapeDataString(fileName));
+            }
+            else
+            {
+                Respond(response, 400, "Unknown file type or no file name", new { errors = "Unknown file type or no file name" });
             }
         }
 
