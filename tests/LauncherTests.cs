@@ -10,7 +10,7 @@ namespace UploaderTests
         [Fact]
         public void LauncherStartsTheSettingsWindowFromItsOwnFolder()
         {
-            string workingFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "uploader-tests", Guid.NewGuid().ToString())).FullName;
+            string workingFolder = StandInFixture.NewFolder();
             var launcher = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UILauncher.exe"))
             {
                 UseShellExecute = false,
