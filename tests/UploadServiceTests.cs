@@ -55,14 +55,15 @@ namespace UploaderTests
             string folder = StandInFixture.NewFolder();
             Configure(folder, "1");
             string existing = WriteFile(folder, "existing.dcm", 6000);
+            string second = WriteFile(folder, "second.dcm", 6000);
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
 
             StartService();
             string added = WriteFile(folder, Path.Combine("sub", "added.dcm"), 7000);
 
-            Assert.True(StandInFixture.WaitFor(() => File.Exists(Uploaded("1", "existing.dcm")) && File.Exists(Uploaded("1", "added.dcm")), 20));
+            Assert.True(StandInFixture.WaitFor(() => File.Exists(Uploaded("1", "existing.dcm")) && File.Exists(Uploaded("1", "second.dcm")) && File.Exists(Uploaded("1", "added.dcm")), 20));
             Assert.Equal(7000, new FileInfo(Uploaded("1", "added.dcm")).Length);
-            Assert.True(StandInFixture.WaitFor(() => !File.Exists(existing) && !File.Exists(added), 5));
+            Assert.True(StandInFixture.WaitFor(() => !File.Exists(existing) && !File.Exists(second) && !File.Exists(added), 5));
         }
 
         [Fact]

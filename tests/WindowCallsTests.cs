@@ -12,11 +12,13 @@ namespace UploaderTests
     [Collection("Registry")]
     public class WindowCallsTests
     {
+        private readonly StandInFixture fixture;
         private readonly RestHandler restHandler;
         private readonly IPropertyRetriever propertyRetriever;
 
         public WindowCallsTests(StandInFixture fixture)
         {
+            this.fixture = fixture;
             var container = new ApplicationConfiguration().GetConfigurationContainer();
             restHandler = container.Resolve<RestHandler>();
             propertyRetriever = container.Resolve<IPropertyRetriever>();
@@ -32,6 +34,16 @@ namespace UploaderTests
             AuthKeyVerification unknown = restHandler.VerifyAuthKey("no-such-key");
             Assert.False(unknown.Successful);
             Assert.NotEmpty(unknown.Errors);
+
+            propertyRetriever.SetPelviNixString(Constants.CHD_BASE_URL, "http://127.0.0.1:" + StandInFixture.FreePort() + "/");
+            try
+            {
+                Assert.False(restHandler.VerifyAuthKey(StandInFixture.KnownKey).Successful);
+            }
+            finally
+            {
+                propertyRetriever.SetPelviNixString(Constants.CHD_BASE_URL, fixture.BaseUrl);
+            }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 using Newtonsoft.Json;
 
@@ -21,7 +22,7 @@ namespace UploaderCore
         {
             foreach (var folderConfig in this)
             {
-                if (filename.ToLower().StartsWith(folderConfig.Path.ToLower()))
+                if (filename.ToLower().StartsWith(folderConfig.Path.ToLower().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
                 {
                     return folderConfig;
                 }

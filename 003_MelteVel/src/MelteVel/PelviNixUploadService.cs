@@ -93,34 +93,44 @@ namespace MelteVel
 
                 foreach (var folderConfiguration in folderConfigurations)
                 {
-                    PelviNixEventLog.Log($"Monitoring {folderConfiguration.Path} ({folderConfiguration.Type.name}|{folderConfiguration.Type.id})");
-
-                    FileSystemWatcher fileSystemWatcher = new FileSystemWatcher(folderConfiguration.Path)
+                    try
                     {
-                        IncludeSubdirectories = true,
-                        NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite
-                    };
+                        PelviNixEventLog.Log($"Monitoring {folderConfiguration.Path} ({folderConfiguration.Type.name}|{folderConfiguration.Type.id})");
 
-                    // Existing files are queued before events are enabled; a file that also raises
-                    // an event while still waiting is logged as already queued.
-                    HandleExistingFiles(folderConfiguration);
+                        FileSystemWatcher fileSystemWatcher = new FileSystemWatcher(folderConfiguration.Path)
+                        {
+                            IncludeSubdirectories = true,
+                            NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite
+                        };
 
-                    fileSystemWatcher.Changed += FileSystemWatcher_Changed;
-                    fileSystemWatcher.Created += FileSystemWatcher_Changed;
-                    fileSystemWatcher.Renamed += FileSystemWatcher_Changed;
+                        fileSystemWatcher.Changed += FileSystemWatcher_Changed;
+                        fileSystemWatcher.Created += FileSystemWatcher_Changed;
+                        fileSystemWatcher.Renamed += FileSystemWatcher_Changed;
 
-                    fileSystemWatcher.EnableRaisingEvents = true;
+                        fileSystemWatcher.EnableRaisingEvents = true;
 
-                    // Keeping each watcher in the list holds a reference to it after this method
-                    // returns.
-                    fileSystemWatchers.Add(fileSystemWatcher);
+                        // Keeping each watcher in the list holds a reference to it after this method
+                        // returns.
+                        fileSystemWatchers.Add(fileSystemWatcher);
+
+                        // Existing files are queued after events are enabled, so none made in between
+                        // is missed; a file that also raises an event while still waiting is logged as
+                        // already queued.
+                        HandleExistingFiles(folderConfiguration);
+                    }
+                    catch (Exception exception)
+                    {
+                        // A folder that can't be watched, such as a missing path, is logged and
+                        // skipped; the folders after it are still set up.
+                        PelviNixEventLog.Error($"Problem setting up file watcher for {folderConfiguration.Path}", exception);
+                    }
                 }
                 PelviNixEventLog.Log("Added all folders to monitor");
             }
             catch (Exception exception)
             {
-                // An exception from any folder, such as a missing path, ends setup for every
-                // folder after it; it is logged, not rethrown.
+                // An exception outside the folders, such as unreadable settings, is logged, not
+                // rethrown.
                 PelviNixEventLog.Error("Problem setting up file watchers", exception);
             }
 

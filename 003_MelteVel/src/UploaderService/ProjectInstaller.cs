@@ -71,11 +71,13 @@ namespace UploaderService
         {
             PelviNixEventLog.Log("Running service after install");
 
-            var service = new ServiceController(serviceInstaller1.ServiceName);
-            if (service.Status != ServiceControllerStatus.Running)
+            using (var service = new ServiceController(serviceInstaller1.ServiceName))
             {
-                PelviNixEventLog.Log("Service not running, starting");
-                service.Start();
+                if (service.Status != ServiceControllerStatus.Running)
+                {
+                    PelviNixEventLog.Log("Service not running, starting");
+                    service.Start();
+                }
             }
             PelviNixEventLog.Log("AfterInstall step has started service");
         }
@@ -87,15 +89,17 @@ namespace UploaderService
             PelviNixEventLog.Log("Scanning for already running service");
             try
             {
-                ServiceController serviceController = new ServiceController(serviceInstaller1.ServiceName);
-                if (serviceController.Status == ServiceControllerStatus.Running)
+                using (ServiceController serviceController = new ServiceController(serviceInstaller1.ServiceName))
                 {
-                    PelviNixEventLog.Log("Found already running service, stopping");
-                    serviceController.Stop();
-                    // This waits with no timeout, so a service that never reaches Stopped holds
-                    // the install at this point.
-                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
-                    PelviNixEventLog.Log("Service stopped");
+                    if (serviceController.Status == ServiceControllerStatus.Running)
+                    {
+                        PelviNixEventLog.Log("Found already running service, stopping");
+                        serviceController.Stop();
+                        // This waits with no timeout, so a service that never reaches Stopped holds
+                        // the install at this point.
+                        serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
+                        PelviNixEventLog.Log("Service stopped");
+                    }
                 }
 
                 PelviNixEventLog.Log("Attempting to uninstall service before reinstalling");

@@ -106,6 +106,7 @@ namespace BeldaRex
             catch (Exception e)
             {
                 PelviNixEventLog.Error("Error in PipeConnectionCallback", e);
+                pipeServer?.Dispose();
             }
             finally
             {

@@ -88,11 +88,12 @@ namespace BeldaRex {
         private void ServiceCheckTimer_Elapsed(object sender, ElapsedEventArgs e) {
             this.Dispatcher.Invoke(() => {
                 try {
-                    ServiceController sc = new ServiceController("PelviNix Upload Service");
-                    if (sc.Status != ServiceControllerStatus.Running) {
-                        SetLabelTextWithColor("The service is currently not running. It has a status of " + sc.Status.ToString(), ServiceStatusLabel, Brushes.Red);
-                    } else {
-                        SetLabelTextWithColor("The service is currently running.", ServiceStatusLabel, Brushes.Green);
+                    using (ServiceController sc = new ServiceController("PelviNix Upload Service")) {
+                        if (sc.Status != ServiceControllerStatus.Running) {
+                            SetLabelTextWithColor("The service is currently not running. It has a status of " + sc.Status.ToString(), ServiceStatusLabel, Brushes.Red);
+                        } else {
+                            SetLabelTextWithColor("The service is currently running.", ServiceStatusLabel, Brushes.Green);
+                        }
                     }
                 } catch (Exception ex) {
                     SetLabelTextWithColor(ex.Message, ServiceStatusLabel, Brushes.Red);
@@ -269,8 +270,11 @@ namespace BeldaRex {
                     this.SaveConfigurationFields();
 
                     var timer = new Timer(1000);
+                    timer.AutoReset = false;
                     timer.Elapsed += Save_Timer_Elapsed;
                     timer.Start();
+
+                    RestartService();
                 } else {
                     //Re-enable the save button
                     Save_Timer_Elapsed(null, null);
@@ -280,19 +284,19 @@ namespace BeldaRex {
                 MessageBox.Show("There was a problem saving your changes. If you continue to have problems, please contact your PelviNix representative.\n\nError: " + ex.Message,
                 "Problem Saving",
                 MessageBoxButton.OK);
+                Save_Timer_Elapsed(null, null);
             }
-
-            RestartService();
         }
 
         private static void RestartService() {
             PelviNixEventLog.Log("Restart service event called from UI");
-            ServiceController sc = new ServiceController("PelviNix Upload Service");
-            if (sc.Status != ServiceControllerStatus.Stopped && sc.Status != ServiceControllerStatus.StopPending) {
-                sc.Stop();
+            using (ServiceController sc = new ServiceController("PelviNix Upload Service")) {
+                if (sc.Status != ServiceControllerStatus.Stopped && sc.Status != ServiceControllerStatus.StopPending) {
+                    sc.Stop();
+                }
+                sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                sc.Start();
             }
-            sc.WaitForStatus(ServiceControllerStatus.Stopped);
-            sc.Start();
         }
 
         private bool VerifyForm() {
@@ -314,6 +318,7 @@ namespace BeldaRex {
                 MessageBox.Show("The key entered is invalid, please try again. If you continue to have problems, please contact your PelviNix representative.\n\nError: " + res.Errors,
                     "Invalid Key",
                     MessageBoxButton.OK);
+                return false;
             }
 
             return true;
@@ -332,13 +337,15 @@ namespace BeldaRex {
 
         private bool FolderIsValid(string path, bool checkForDuplicates) {
             if (Directory.Exists(path)) {
+                string folder = path.ToLower().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 foreach (FolderConfiguration config in this.configs) {
                     if (config.Path.ToLower() == path.ToLower() && checkForDuplicates) {
                         return false;
                     }
 
                     if ((config.Path.ToLower() != path.ToLower())) {
-                        if (path.ToLower().StartsWith(config.Path.ToLower()) || config.Path.ToLower().StartsWith(path.ToLower())) {
+                        string configFolder = config.Path.ToLower().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                        if (folder.StartsWith(configFolder) || configFolder.StartsWith(folder)) {
                             return false;
                         }
                     }

@@ -14,7 +14,7 @@ namespace PelviNix.UploaderCore
         {
             if (!restResponse.IsSuccessful)
             {
-                Errors = restResponse.StatusDescription;
+                Errors = string.IsNullOrEmpty(restResponse.StatusDescription) ? restResponse.ErrorMessage ?? restResponse.StatusCode.ToString() : restResponse.StatusDescription;
                 return;
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Timers;
@@ -11,7 +12,7 @@ namespace PelviNix.UploaderCore
 
         private readonly int timerWaitTime;
 
-        private Dictionary<string, Tuple<Timer, FileCallback>> fileTimers = new Dictionary<string, System.Tuple<System.Timers.Timer, FileCallback>>();
+        private ConcurrentDictionary<string, Tuple<Timer, FileCallback>> fileTimers = new ConcurrentDictionary<string, System.Tuple<System.Timers.Timer, FileCallback>>();
         private readonly object fileTimerLock = new object();
 
         public FileStateManager(IPropertyRetriever propertyRetriever)
@@ -45,7 +46,7 @@ namespace PelviNix.UploaderCore
                     if (!fileTimers.ContainsKey(filename))
                     {
                         PelviNixEventLog.Log("Starting timer for " + filename + ", waiting until done writing");
-                        fileTimers.Add(filename, newFileTimer);
+                        fileTimers.TryAdd(filename, newFileTimer);
                         fileTimer.Start();
                         return true;
                     }
@@ -76,7 +77,7 @@ namespace PelviNix.UploaderCore
                                 callback = fileTimer.Item2;
 
                                 PelviNixEventLog.Log("File " + filename + " is ready, stopping timer");
-                                fileTimers.Remove(filename);
+                                fileTimers.TryRemove(filename, out _);
                             }
                         }
                     }
@@ -92,25 +93,28 @@ namespace PelviNix.UploaderCore
             catch (Exception exception)
             {
                 PelviNixEventLog.Error("Exception handling file timer", exception);
-                if (!fileTimers.ContainsKey(filename))
+                lock (fileTimerLock)
                 {
-                    // The timer is already removed, but something must have gone wrong
-                    // Honestly the FileNotFoundException is the only one that should, but rethrow just in case
-                    if (callback == null)
+                    if (!fileTimers.ContainsKey(filename))
                     {
-                        PelviNixEventLog.Warn("Callback delegate is null, can not add file back to queue, rethrowing exception");
-                        throw exception;
+                        // The timer is already removed, but something must have gone wrong
+                        // Honestly the FileNotFoundException is the only one that should, but rethrow just in case
+                        if (callback == null)
+                        {
+                            PelviNixEventLog.Warn("Callback delegate is null, can not add file back to queue, rethrowing exception");
+                            throw exception;
+                        }
+                        PelviNixEventLog.Warn("Adding " + filename + " back to queue to attempt rehandling");
+                        HandleFile(filename, callback);
                     }
-                    PelviNixEventLog.Warn("Adding " + filename + " back to queue to attempt rehandling");
-                    HandleFile(filename, callback);
-                }
 
-                // We probably don't want to continually try to call back, but at least handle the FileNotFound case
-                if (exception is FileNotFoundException || exception is DirectoryNotFoundException)
-                {
-                    PelviNixEventLog.Warn("File " + filename + " no longer not found, removing from queue");
-                    this.fileTimers[filename].Item1.Stop();
-                    this.fileTimers.Remove(filename);
+                    // We probably don't want to continually try to call back, but at least handle the FileNotFound case
+                    if (exception is FileNotFoundException || exception is DirectoryNotFoundException)
+                    {
+                        PelviNixEventLog.Warn("File " + filename + " no longer not found, removing from queue");
+                        this.fileTimers[filename].Item1.Stop();
+                        this.fileTimers.TryRemove(filename, out _);
+                    }
                 }
             }
 

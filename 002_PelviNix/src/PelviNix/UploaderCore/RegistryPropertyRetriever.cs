@@ -37,10 +37,12 @@ namespace PelviNix.UploaderCore
         {
             try
             {
-                RegistryKey reg = Registry.LocalMachine.OpenSubKey(subkey);
-                if (reg != null)
+                using (RegistryKey reg = Registry.LocalMachine.OpenSubKey(subkey))
                 {
-                    return (int)reg.GetValue(key);
+                    if (reg != null)
+                    {
+                        return (int)reg.GetValue(key);
+                    }
                 }
                 return null;
             }
@@ -53,13 +55,15 @@ namespace PelviNix.UploaderCore
 
         private string GetString(string subkey, string key)
         {
-            RegistryKey reg = Registry.LocalMachine.OpenSubKey(subkey);
-            if (reg != null)
+            using (RegistryKey reg = Registry.LocalMachine.OpenSubKey(subkey))
             {
-                string value = (string)reg.GetValue(key);
-                if (value != null)
+                if (reg != null)
                 {
-                    return value;
+                    string value = (string)reg.GetValue(key);
+                    if (value != null)
+                    {
+                        return value;
+                    }
                 }
             }
             return null;
@@ -82,7 +86,10 @@ namespace PelviNix.UploaderCore
 
         private void SetObject(string subkey, string key, object value)
         {
-            Registry.LocalMachine.OpenSubKey(subkey, true).SetValue(key, value);
+            using (RegistryKey reg = Registry.LocalMachine.CreateSubKey(subkey))
+            {
+                reg.SetValue(key, value);
+            }
         }
     }
 }
