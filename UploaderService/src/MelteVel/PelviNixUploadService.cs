@@ -87,7 +87,7 @@ namespace MelteVel
                     Environment.Exit(1);
                 }
 
-                string jsonConfiguration = propertyRetriever.GetPelviNixString("folderConfiguration");
+                string jsonConfiguration = propertyRetriever.GetPelviNixString(Constants.FOLDER_CONFIGURATION);
 
                 var folderConfigurations = FolderConfigurations.Parse(jsonConfiguration);
 

@@ -37,8 +37,8 @@ namespace UploaderService
             serviceProcessInstaller1.Username = null;
 
             // Service will have Start Type of Automatic
-            serviceInstaller1.DisplayName = "PelviNix Upload Service";
-            serviceInstaller1.ServiceName = "PelviNix Upload Service";
+            serviceInstaller1.DisplayName = Constants.SERVICE_NAME;
+            serviceInstaller1.ServiceName = Constants.SERVICE_NAME;
             serviceInstaller1.StartType = ServiceStartMode.Automatic;
             serviceInstaller1.AfterInstall += ServiceInstaller1_AfterInstall;
             serviceProcessInstaller1.AfterInstall += ServiceProcessInstaller1_AfterInstall;

@@ -66,7 +66,7 @@ namespace BeldaRex
                 // The server allows one instance at a time and reads only, matching the client's
                 // write-only pipe.
                 pipeServer = new NamedPipeServerStream(
-                    "BeldaRex_Pipe",
+                    Constants.PIPE_NAME,
                     PipeDirection.In,
                     1,
                     PipeTransmissionMode.Message,
@@ -122,7 +122,7 @@ namespace BeldaRex
 
             try
             {
-                using (var clientPipe = new NamedPipeClientStream(".", "BeldaRex_Pipe", PipeDirection.Out, PipeOptions.Asynchronous))
+                using (var clientPipe = new NamedPipeClientStream(".", Constants.PIPE_NAME, PipeDirection.Out, PipeOptions.Asynchronous))
                 {
                     // If no server answers within 200 ms, Connect throws a TimeoutException, which
                     // the general catch logs.

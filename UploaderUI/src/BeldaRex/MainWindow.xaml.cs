@@ -88,7 +88,7 @@ namespace BeldaRex {
         private void ServiceCheckTimer_Elapsed(object sender, ElapsedEventArgs e) {
             this.Dispatcher.Invoke(() => {
                 try {
-                    using (ServiceController sc = new ServiceController("PelviNix Upload Service")) {
+                    using (ServiceController sc = new ServiceController(Constants.SERVICE_NAME)) {
                         if (sc.Status != ServiceControllerStatus.Running) {
                             SetLabelTextWithColor("The service is currently not running. It has a status of " + sc.Status.ToString(), ServiceStatusLabel, Brushes.Red);
                         } else {
@@ -144,12 +144,12 @@ namespace BeldaRex {
         }
 
         private void InitializeFormControls() {
-            string folderConfigurationString = this.propertyRetriever.GetPelviNixString("folderConfiguration");
+            string folderConfigurationString = this.propertyRetriever.GetPelviNixString(Constants.FOLDER_CONFIGURATION);
             if (!string.IsNullOrWhiteSpace(folderConfigurationString)) {
                 this.configs = FolderConfigurations.Parse(folderConfigurationString);
             }
 
-            this.authKeyPasswordBox.Password = this.propertyRetriever.GetPelviNixString("chdAuthKey");
+            this.authKeyPasswordBox.Password = this.propertyRetriever.GetPelviNixString(Constants.CHD_AUTH_KEY);
             this.dataGrid.ItemsSource = configs;
             this.dataGrid.Items.Refresh();
 
@@ -162,10 +162,10 @@ namespace BeldaRex {
             try {
                 this.lastVersionResponse = restHandler.CheckForLatestVersion();
                 this.Dispatcher.Invoke(() => {
-                    int comparison = Utils.CompareVersionStrings("2.6.0", this.lastVersionResponse.LatestVersion);
+                    int comparison = Utils.CompareVersionStrings(Constants.CURRENT_VERSION, this.lastVersionResponse.LatestVersion);
                     if (comparison == 0) {
                         SetLabelTextWithColor(
-                            "Latest version running (2.6.0)", 
+                            "Latest version running (" + Constants.CURRENT_VERSION + ")", 
                             LatestVersionLabel, 
                             Brushes.Green);
                         LatestVersionLabel.Cursor = null;
@@ -179,7 +179,7 @@ namespace BeldaRex {
                             this.checkForUpdateTimer.Stop();
                         }
                     } else {
-                        SetLabelTextWithColor("You are running a newer version (2.6.0) than is publically available (" + this.lastVersionResponse.LatestVersion + ")", LatestVersionLabel, Brushes.Orange);
+                        SetLabelTextWithColor("You are running a newer version (" + Constants.CURRENT_VERSION + ") than is publically available (" + this.lastVersionResponse.LatestVersion + ")", LatestVersionLabel, Brushes.Orange);
                         LatestVersionLabel.Cursor = System.Windows.Input.Cursors.Hand;
                         LatestVersionLabel.MouseDown -= LatestVersionLabel_MouseDown;
                         LatestVersionLabel.MouseDown += LatestVersionLabel_MouseDown;
@@ -290,7 +290,7 @@ namespace BeldaRex {
 
         private static void RestartService() {
             PelviNixEventLog.Log("Restart service event called from UI");
-            using (ServiceController sc = new ServiceController("PelviNix Upload Service")) {
+            using (ServiceController sc = new ServiceController(Constants.SERVICE_NAME)) {
                 if (sc.Status != ServiceControllerStatus.Stopped && sc.Status != ServiceControllerStatus.StopPending) {
                     sc.Stop();
                 }
@@ -357,8 +357,8 @@ namespace BeldaRex {
         }
 
         private void SaveConfigurationFields() {
-            propertyRetriever.SetPelviNixString("folderConfiguration", this.configs.ToString());
-            propertyRetriever.SetPelviNixString("chdAuthKey", this.authKeyPasswordBox.Password);
+            propertyRetriever.SetPelviNixString(Constants.FOLDER_CONFIGURATION, this.configs.ToString());
+            propertyRetriever.SetPelviNixString(Constants.CHD_AUTH_KEY, this.authKeyPasswordBox.Password);
         }
 
         private void Save_Timer_Elapsed(object sender, ElapsedEventArgs e) {
@@ -372,7 +372,7 @@ namespace BeldaRex {
 
         private void authKeyPasswordBox_LostFocus(object sender, RoutedEventArgs e) {
             if (this.restHandler.VerifyAuthKey(this.authKeyPasswordBox.Password).Successful) {
-                this.propertyRetriever.SetPelviNixString("chdAuthKey", this.authKeyPasswordBox.Password);
+                this.propertyRetriever.SetPelviNixString(Constants.CHD_AUTH_KEY, this.authKeyPasswordBox.Password);
                 this.PopulateTypeSelector();
             }
         }
