@@ -1,5 +1,5 @@
 using Autofac;
-
+using PelviNix.UploaderCore;
 
 namespace UploaderCore
 {
@@ -30,13 +30,13 @@ namespace UploaderCore
 
         private void RegisterCommonTypes(ContainerBuilder builder)
         {
-            builder.RegisterType<PelviNix.UploaderCore.RestHandler>();
-            builder.RegisterType<PelviNix.UploaderCore.PresignedUrlUploader>();
+            builder.RegisterType<RestHandler>();
+            builder.RegisterType<PresignedUrlUploader>();
         }
 
         public virtual void RegisterTypes(ContainerBuilder builder)
         {
-            builder.RegisterType<PelviNix.UploaderCore.RegistryPropertyRetriever>().As<PelviNix.UploaderCore.IPropertyRetriever>();
+            builder.RegisterType<RegistryPropertyRetriever>().As<IPropertyRetriever>();
         }
     }
 }

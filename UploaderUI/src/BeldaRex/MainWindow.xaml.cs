@@ -90,7 +90,7 @@ namespace BeldaRex {
                 try {
                     using (ServiceController sc = new ServiceController(Constants.SERVICE_NAME)) {
                         if (sc.Status != ServiceControllerStatus.Running) {
-                            SetLabelTextWithColor("The service is currently not running. It has a status of " + sc.Status.ToString(), ServiceStatusLabel, Brushes.Red);
+                            SetLabelTextWithColor("The service is currently not running. It has a status of " + sc.Status, ServiceStatusLabel, Brushes.Red);
                         } else {
                             SetLabelTextWithColor("The service is currently running.", ServiceStatusLabel, Brushes.Green);
                         }
@@ -101,7 +101,7 @@ namespace BeldaRex {
             });
         }
 
-        private void SetLabelTextWithColor(string text, System.Windows.Controls.Label label, System.Windows.Media.SolidColorBrush color) {
+        private void SetLabelTextWithColor(string text, Label label, SolidColorBrush color) {
             label.Foreground = color;
             label.Content = text;
         }
@@ -219,7 +219,7 @@ namespace BeldaRex {
             SysWin.FolderBrowserDialog dialog = new SysWin.FolderBrowserDialog();
             SysWin.DialogResult result = dialog.ShowDialog();
             if (result == SysWin.DialogResult.OK) {
-                this.FolderSelectionTextBox.Text = dialog.SelectedPath.ToString();
+                this.FolderSelectionTextBox.Text = dialog.SelectedPath;
             }
         }
 

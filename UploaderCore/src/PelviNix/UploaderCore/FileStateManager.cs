@@ -12,7 +12,7 @@ namespace PelviNix.UploaderCore
 
         private readonly int timerWaitTime;
 
-        private ConcurrentDictionary<string, Tuple<Timer, FileCallback>> fileTimers = new ConcurrentDictionary<string, System.Tuple<System.Timers.Timer, FileCallback>>();
+        private ConcurrentDictionary<string, Tuple<Timer, FileCallback>> fileTimers = new ConcurrentDictionary<string, Tuple<Timer, FileCallback>>();
         private readonly object fileTimerLock = new object();
 
         public FileStateManager(IPropertyRetriever propertyRetriever)

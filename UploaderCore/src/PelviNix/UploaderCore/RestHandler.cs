@@ -41,15 +41,12 @@ namespace PelviNix.UploaderCore
         {
             var apiKey = propertyRetriever.GetPelviNixString(Constants.CHD_AUTH_KEY);
 
-            var restClient = GetRestClient();
             var request = new RestRequest("webhooks/x-ray/upload-url")
                 .AddParameter("file_name", filename)
                 .AddParameter("chd_auth_key", apiKey)
                 .AddParameter("file_type_id", folderConfiguration.Type.id);
-            
 
-
-            var result = restClient.SecurityProtocolChangingGet(request);
+            var result = GetRestClient().SecurityProtocolChangingGet(request);
 
             var uploadUrl = result.Content.Trim('"');
 
@@ -72,19 +69,17 @@ namespace PelviNix.UploaderCore
 
         public AuthKeyVerification VerifyAuthKey(string authKey)
         {
-            var restClient = GetRestClient();
             var request = new RestRequest("webhooks/x-ray/me")
                 .AddParameter("chd_auth_key", authKey);
 
-            return new AuthKeyVerification(restClient.SecurityProtocolChangingGet(request));
+            return new AuthKeyVerification(GetRestClient().SecurityProtocolChangingGet(request));
         }
 
         public VersionResponse CheckForLatestVersion()
         {
-            var restClient = GetRestClient();
             var request = new RestRequest("onboarding/uploader-app-version");
 
-            string content = restClient.SecurityProtocolChangingGet(request).Content.Trim('"');
+            string content = GetRestClient().SecurityProtocolChangingGet(request).Content.Trim('"');
 
             PelviNixEventLog.Log("Latest Version Response: " + content);
 
