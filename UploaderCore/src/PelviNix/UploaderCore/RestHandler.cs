@@ -17,10 +17,10 @@ namespace PelviNix.UploaderCore
         public RestHandler(IPropertyRetriever propertyRetriever)
         {
             this.propertyRetriever = propertyRetriever;
-            setDevMove(false);
+            setDevMode(false);
         }
 
-        public void setDevMove(bool devMode = true)
+        public void setDevMode(bool devMode = true)
         {
             this.devMode = devMode;
         }
